@@ -35,7 +35,7 @@ public partial class ConfirmationRequest : Window
     Title = caption;
     MessageText.Text = messageText;
     ForAllCheckBox.Content = forAllText;
-    // With no forAllText the checkbox is hidden, so _resultForAll stays Nothing and no answer
+    // With no forAllText the checkbox is hidden, so _resultForAll stays None and no answer
     // carries ForAll.
     ForAllCheckBox.Visibility = string.IsNullOrEmpty(forAllText) ? Visibility.Collapsed : Visibility.Visible;
   }
@@ -79,7 +79,7 @@ public partial class ConfirmationRequest : Window
     System.Windows.Controls.Primitives.ToggleButton toggleButton = e.OriginalSource as System.Windows.Controls.Primitives.ToggleButton;
     if (toggleButton == null) return;
     // An indeterminate (null) checkbox state counts as unchecked.
-    _resultForAll = toggleButton.IsChecked.GetValueOrDefault() ? ConfirmationResult.ForAll : ConfirmationResult.Nothing;
+    _resultForAll = toggleButton.IsChecked.GetValueOrDefault() ? ConfirmationResult.ForAll : ConfirmationResult.None;
     e.Handled = true;
   }
 }

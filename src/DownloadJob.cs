@@ -172,9 +172,9 @@ public class DownloadJob : INotifyPropertyChanged
   {
     get
     {
-      // "Cancel.." shows while a cancel is pending and the state still orders before Cancelled, so
+      // "Cancel.." shows while a cancel is pending and the state still orders before Canceled, so
       // this relies on DownloadState's member order.
-      if (RequestCancel && _state < DownloadState.Cancelled) { return "Cancel.."; }
+      if (RequestCancel && _state < DownloadState.Canceled) { return "Cancel.."; }
       // Queued, Wait and Retry all display as Queued or Auto-Queued.
       if ((_state == DownloadState.Queued) || (_state == DownloadState.Wait) || (_state == DownloadState.Retry)) 
         return AutoQueued ? "Auto-Queued" : "Queued";

@@ -403,7 +403,7 @@ namespace DentalShareDownload
                             // A plain-text body that yields both a ContinueCode and a ReturnCode
                             // is treated as an Exoshare error from now on, because responseType
                             // stays cached.
-                            if (error.ContinueCode != DownloadErrorContinueCode.Undefined && !string.IsNullOrEmpty(error.ReturnCode))
+                            if (error.ContinueCode != DownloadContinueCode.Undefined && !string.IsNullOrEmpty(error.ReturnCode))
                                 responseType = ResponseTypeEnum.ExoshareError;
                             break;
                         default:

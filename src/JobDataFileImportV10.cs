@@ -113,7 +113,7 @@ namespace DentalShareDownload
                 // This relies on the order of DownloadState. An unfinished job without a cancel
                 // request that was auto-queued or has Auto priority, and is past New, goes back to
                 // New. A job with a cancel request below Deleted becomes Canceled.
-                if (newjob.State < DownloadState.Completed && !newjob.RequestCancel)
+                if (newjob.State < DownloadState.Finished && !newjob.RequestCancel)
                 {
                     if (newjob.State > DownloadState.New && (newjob.AutoQueued || DownloadPrio.Auto == newjob.Priority))
                         newjob.State = DownloadState.New;
