@@ -106,7 +106,7 @@ public class DownloadRequestTests : IClassFixture<ServerFixture>
   {
     Session session = LoggedIn();
     var logout = new FormUrlEncodedContent(new Dictionary<string, string> { { "sessionId", session.SessionID } });
-    Session.HttpClient.PostAsync(server.Url + "logout", logout).Result.EnsureSuccessStatusCode();
+    Session.HttpClient.Send(new HttpRequestMessage(HttpMethod.Post, server.Url + "logout") { Content = logout }).EnsureSuccessStatusCode();
 
     using (var request = new DownloadRequest(session, Job("upload1"), 0))
     {
