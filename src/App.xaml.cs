@@ -140,6 +140,13 @@ namespace DentalShareDownload
 
             MainWindow = logWindow;
             ShutdownMode = ShutdownMode.OnMainWindowClose;
+            logWindow.IsVisibleChanged += (sender, args) =>
+            {
+                if (!logWindow.IsVisible)
+                {
+                    Shutdown();
+                }
+            };
             logWindow.Show();
         }
     }
