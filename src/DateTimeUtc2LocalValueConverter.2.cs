@@ -89,7 +89,7 @@ namespace DentalShareDownload
                 }
 
                 // A parsed Unspecified value is taken as local and converted to UTC.
-                dateTime = dateTime.ToLocalTime().ToUniversalTime();
+                dateTime = dateTime.ToUniversalTime();
             }
             else if (value is DateTime || value is DateTime?)
             {

@@ -62,7 +62,8 @@ public class DateTimeUtc2LocalValueConverter : IValueConverter
     if (value is string sText)
     {
       if (!DateTime.TryParse(sText, out DateTime dtAux)) { return null; }
-      dt = dtAux.ToLocalTime().ToUniversalTime();
+      // Text without a zone parses as Unspecified, which ToUniversalTime takes as local time.
+      dt = dtAux.ToUniversalTime();
     }
     else if (value is DateTime || value is DateTime?)
     { dt = ((DateTime) value).ToUniversalTime(); }

@@ -225,12 +225,12 @@ namespace DentalShareDownload
                 throw new ObjectDisposedException(GetType().FullName);
 
             // Has no effect before the request starts or after its task has ended. Otherwise it
-            // blocks until the task ends.
+            // blocks until the task ends; WaitAny does not rethrow the cancellation.
             if (requestTask != null && !requestTask.IsCompleted)
             {
                 log.Debug("Cancel UploadRequest");
                 cancelTokenSrc.Cancel();
-                requestTask.Wait();
+                Task.WaitAny(requestTask);
                 log.Debug("UploadRequest canceled");
             }
         }
@@ -321,7 +321,7 @@ namespace DentalShareDownload
                 // available.
                 if (ResponseTypeEnum.Undefined == responseType)
                 {
-                    switch (Response.Content.Headers.ContentType.MediaType)
+                    switch (Response.Content.Headers.ContentType?.MediaType)
                     {
                         case "application/octet-stream":
                             responseType = ResponseTypeEnum.Data;
@@ -476,9 +476,13 @@ namespace DentalShareDownload
             if (!_disposed)
             {
                 _disposed = true;
-                // If disposing equals true, dispose all managed resources.
+                // If disposing equals true, dispose all managed resources. A running request is
+                // cancelled, and a response that was never read is disposed too.
                 if (disposing)
                 {
+                    cancelTokenSrc.Cancel();
+                    if (response == null && requestTask != null && requestTask.IsCompletedSuccessfully)
+                        response = requestTask.Result;
                     if (response != null)
                         response.Dispose();
                     response = null;
@@ -488,6 +492,8 @@ namespace DentalShareDownload
                         responseStream.Dispose();
                     }
                     responseStream = null;
+                    httpRequestMessage.Dispose();
+                    cancelTokenSrc.Dispose();
                 }
             }
         }

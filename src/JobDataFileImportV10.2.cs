@@ -112,14 +112,14 @@ namespace DentalShareDownload
 				App.CancelOlderDownloadJob(djnew, result);
 
 				// Finished or cancel-requested jobs keep their end state, with a pending cancel
-				// turned into Canceled; other started jobs that were auto-queued or low priority
+				// turned into Canceled; other started jobs that were auto-queued or have Auto priority
 				// drop back to New instead of resuming straight away.
 				if (djnew.State >= DownloadState.Finished || djnew.RequestCancel)
 				{
 					if (djnew.RequestCancel && djnew.State < DownloadState.Canceled)
 						djnew.State = DownloadState.Canceled;
 				}
-				else if (djnew.State > DownloadState.New && (djnew.AutoQueued || djnew.Priority == DownloadPrio.Low))
+				else if (djnew.State > DownloadState.New && (djnew.AutoQueued || djnew.Priority == DownloadPrio.Auto))
 				{
 					djnew.State = DownloadState.New;
 				}
@@ -321,13 +321,13 @@ namespace DentalShareDownload
 				changes++;
 			}
 			// Different mirror counts replace the whole array; equal counts are patched in place
-			// one element at a time.
-			if (newInfo.mirrors.Length != targetInfo.mirrors.Length)
+			// one element at a time. Like the IP arrays, a missing new list changes nothing.
+			if (newInfo.mirrors != null && (targetInfo.mirrors == null || newInfo.mirrors.Length != targetInfo.mirrors.Length))
 			{
 				targetInfo.mirrors = newInfo.mirrors;
 				changes++;
 			}
-			else
+			else if (newInfo.mirrors != null)
 			{
 				for (int i = 0; i < targetInfo.mirrors.Length; i++)
 				{

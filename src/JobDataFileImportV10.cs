@@ -318,13 +318,14 @@ namespace DentalShareDownload
                 }
             }
             // Different lengths replace the whole array. Otherwise elements are overwritten one by
-            // one, and each counts as a change.
-            if (newInfo.mirrors.Length != targetInfo.mirrors.Length)
+            // one, and each counts as a change. Like the IP arrays, a missing new list changes
+            // nothing.
+            if (null != newInfo.mirrors && (null == targetInfo.mirrors || newInfo.mirrors.Length != targetInfo.mirrors.Length))
             {
                 targetInfo.mirrors = newInfo.mirrors;
                 numberOfChanges++;
             }
-            else 
+            else if (null != newInfo.mirrors)
             {
                 for (int mi = 0; mi < targetInfo.mirrors.Length; mi++)
                 {

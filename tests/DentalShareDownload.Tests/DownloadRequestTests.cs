@@ -4,6 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using DentalShareCommunication;
 using DentalShareCommunication.DentalShareWSv2;
 using Xunit;
@@ -24,18 +27,73 @@ public sealed class ServerFixture : IDisposable
   {
     new Random(1).NextBytes(Content);
     File.WriteAllBytes(Path.Combine(folder, "upload1"), Content);
-    var probe = new TcpListener(IPAddress.Loopback, 0);
-    probe.Start();
-    Url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-    probe.Stop();
+    Url = FreeUrl();
     server = new DentalShareServer.Server(Url, folder, new[] { "dentalshare\\alice:secret" });
     server.Start();
+  }
+
+  public static string FreeUrl()
+  {
+    var probe = new TcpListener(IPAddress.Loopback, 0);
+    probe.Start();
+    string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+    probe.Stop();
+    return url;
   }
 
   public void Dispose()
   {
     server.Dispose();
     Directory.Delete(folder, true);
+  }
+}
+
+/// <summary>
+/// A server on a free loopback port that lets any user log in and answers each download as the
+/// test says.
+/// </summary>
+public sealed class ScriptedServer : IDisposable
+{
+  public readonly Session Session;
+  private readonly HttpListener listener = new HttpListener();
+
+  public ScriptedServer(Action<HttpListenerResponse> answerDownload)
+  {
+    string url = ServerFixture.FreeUrl();
+    listener.Prefixes.Add(url);
+    listener.Start();
+    Task.Run(async () =>
+    {
+      while (true)
+      {
+        HttpListenerContext context = await listener.GetContextAsync();
+        _ = Task.Run(() =>
+        {
+          if (context.Request.Url.AbsolutePath.EndsWith("login"))
+          {
+            Write(context.Response, "sessionId=s1\nsessionAes=" + new string('0', 64) + "\n");
+          }
+          else
+          {
+            answerDownload(context.Response);
+          }
+          context.Response.Close();
+        });
+      }
+    });
+    Session = new Session(url);
+    Assert.True(Session.Login("dentalshare", "alice", "secret"));
+  }
+
+  public static void Write(HttpListenerResponse response, string text)
+  {
+    byte[] body = Encoding.UTF8.GetBytes(text);
+    response.OutputStream.Write(body, 0, body.Length);
+  }
+
+  public void Dispose()
+  {
+    listener.Close();
   }
 }
 
@@ -112,6 +170,44 @@ public class DownloadRequestTests : IClassFixture<ServerFixture>
     {
       Assert.Equal(DownloadContinueCode.Login, request.Error.ContinueCode);
       Assert.Equal(DownloadRequest.ResponseTypeEnum.ExoshareError, request.ResponseType);
+    }
+  }
+
+  [Fact]
+  public void CancelEndsARequestThatWaitsForTheServer()
+  {
+    var answer = new ManualResetEventSlim();
+    using (var server = new ScriptedServer(response => answer.Wait()))
+    {
+      try
+      {
+        using (var request = new DownloadRequest(server.Session, Job("upload1"), 0))
+        {
+          request.Cancel();
+          Assert.True(request.IsCompleted);
+          Assert.False(request.HasResponse);
+        }
+      }
+      finally
+      {
+        answer.Set();
+      }
+    }
+  }
+
+  [Fact]
+  public void AnAnswerWithoutAMediaTypeIsAGeneralError()
+  {
+    using (var server = new ScriptedServer(response =>
+    {
+      response.StatusCode = (int)HttpStatusCode.ServiceUnavailable;
+      ScriptedServer.Write(response, "rc=Busy\ncc=Retry\n");
+    }))
+    using (var request = new DownloadRequest(server.Session, Job("upload1"), 0))
+    {
+      Assert.Equal(DownloadRequest.ResponseTypeEnum.GeneralError, request.ResponseType);
+      Assert.Equal("Busy", request.Error.ReturnCode);
+      Assert.Equal(HttpStatusCode.ServiceUnavailable, request.Error.HttpCode);
     }
   }
 
