@@ -61,9 +61,9 @@ public class DateTimeUtc2LocalValueConverter : IValueConverter
     DateTime dt;
     if (value is string sText)
     {
-      if (!DateTime.TryParse(sText, out DateTime dtAux)) { return null; }
+      if (!DateTime.TryParse(sText, out dt)) { return null; }
       // Text without a zone parses as Unspecified, which ToUniversalTime takes as local time.
-      dt = dtAux.ToUniversalTime();
+      dt = dt.ToUniversalTime();
     }
     else if (value is DateTime || value is DateTime?)
     { dt = ((DateTime) value).ToUniversalTime(); }

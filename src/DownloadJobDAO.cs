@@ -51,10 +51,10 @@ public class DownloadJobDAO :GenericDAO<DownloadJob, long>
         .Add(Restrictions.Eq("owner", owner))
         .Add(Restrictions.Eq("uploadId", uploadID));
 
-    IList<DownloadJob> columns = GetItemsWithCriteria(criteria);
+    IList<DownloadJob> jobs = GetItemsWithCriteria(criteria);
     // If several rows match, the first one returned is used.
-    if (columns.Count == 0) return null;
-    return columns.FirstOrDefault();
+    if (jobs.Count == 0) return null;
+    return jobs.FirstOrDefault();
   }
 
   public DownloadJob[] FindJobsWithDetailsAndStatus(string owner, DateTime? since = null)

@@ -442,11 +442,11 @@ namespace DentalShareDownload
             if (ResponseType != ResponseTypeEnum.Data)
                 throw new InvalidOperationException("No data received : " + ResponseType.ToString());
 
-            int bytesDread = ResponseStream.Read(buffer, offset, count);
-            if (bytesDread > 0)
+            int bytesRead = ResponseStream.Read(buffer, offset, count);
+            if (bytesRead > 0)
             {
-                bytesDone += bytesDread;
-                AdjustCurrentRate(bytesDread);
+                bytesDone += bytesRead;
+                AdjustCurrentRate(bytesRead);
                 idleTime.Restart();
             }
             else
@@ -454,7 +454,7 @@ namespace DentalShareDownload
                 idleTime.Stop();
                 upTime.Stop();
             }
-            return bytesDread;
+            return bytesRead;
         }
 
         ~DownloadRequest()

@@ -139,7 +139,7 @@ namespace DentalShareDownload.V10
                 return "? %";
             }
         }
-        private long           LocalSize_        { get { return _localSize; }        set { if (_localSize == value) return;       _localSize        = value; OnPropertyChanged("LocalSize"); } }
+        private long           LocalSize         { get { return _localSize; }        set { if (_localSize == value) return;       _localSize        = value; OnPropertyChanged("LocalSize"); } }
         public bool            RequestCancel     { 
             get { return _requestCancel; } 
             set 
