@@ -11,7 +11,6 @@ using DentalShareUtils;
 using Alphaleonis.Win32.Filesystem;
 
 using V10D = DentalShareDownload.V10;
-using V15D = DentalShareDownload;
 
 namespace DentalShareDownload
 {
@@ -427,8 +426,7 @@ namespace DentalShareDownload
 
         public static V10D.DownloadJob LoadJob(string filename)
         {
-            V10D.DownloadJob data = XStreamJob.Load(filename);
-            return data;
+            return XStreamJob.Load(filename);
         }
 
         public static void SaveJob(V10D.DownloadJob data, string filename)
@@ -438,8 +436,7 @@ namespace DentalShareDownload
 
         public static DentalShareCommunication.DentalShareWS.fileInfo LoadInfo(string filename)
         {
-            var data = XStreamInfo.Load(filename);
-            return data;
+            return XStreamInfo.Load(filename);
         }
 
         public static void SaveInfo(DentalShareCommunication.DentalShareWS.fileInfo data, string filename)
