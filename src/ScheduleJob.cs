@@ -41,13 +41,13 @@ namespace DentalShareDownload
     public enum   ConfirmationResult
     {
         None =  0,
+        Cancel = 2,
+        Yes = 6,
+        No = 7,
         /// <summary>
         /// ForAll is a flag added to an answer: YesForAll = 16 + 6 = 22, NoForAll = 16 + 7 = 23.
         /// Because answers stay below 16, (value &amp; ForAll) tests the flag.
         /// </summary>
-        Cancel = 2,
-        Yes = 6,
-        No = 7,
         ForAll = 16,
         YesForAll = ForAll + Yes,
         NoForAll = ForAll + No
